@@ -14,7 +14,6 @@ namespace LicenseTracker.Launcher
             ShowInTaskbar = false;
             BackColor = Color.White;
             ClientSize = new Size(360, 150);
-            Icon = Brand.LoadIcon(SystemInformation.IconSize);
             Text = "License Tracker";
 
             Controls.Add(CenteredLabel("License Tracker", new Font(Font.FontFamily, 18, FontStyle.Bold), 25, 40));
