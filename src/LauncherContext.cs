@@ -101,7 +101,7 @@ namespace LicenseTracker.Launcher
             // stopped first thing in Quit.
             pollTimer.Tick += delegate { window.Poll(); };
 
-            SystemEvents.SessionEnding += new SessionEndingEventHandler(OnSessionEnding);
+            SystemEvents.SessionEnded += new SessionEndedEventHandler(OnSessionEnded);
 
             if (!background)
             {
@@ -330,7 +330,7 @@ namespace LicenseTracker.Launcher
         private void FinishQuit()
         {
             DeleteRuntimeFile();
-            SystemEvents.SessionEnding -= new SessionEndingEventHandler(OnSessionEnding);
+            SystemEvents.SessionEnded -= new SessionEndedEventHandler(OnSessionEnded);
             tray.Visible = false;
             tray.Dispose();
             log.Write("[launcher] stopped");
@@ -339,10 +339,11 @@ namespace LicenseTracker.Launcher
         }
 
         /// <summary>
-        /// Runs synchronously with a shorter 3-second stop because Windows gives little time before
+        /// Runs once the session really ends (not when another application can still cancel it),
+        /// synchronously with a shorter 3-second stop because Windows gives little time before
         /// ending the session; the tray is hidden but the context is not exited here.
         /// </summary>
-        private void OnSessionEnding(object sender, SessionEndingEventArgs e)
+        private void OnSessionEnded(object sender, SessionEndedEventArgs e)
         {
             if (quitting) return;
             quitting = true;
