@@ -36,7 +36,7 @@ namespace LicenseTracker.Launcher
 
         public int ExitCode { get; private set; }
 
-        public LauncherContext(LauncherPaths paths, bool background) : base()
+        public LauncherContext(LauncherPaths paths, bool background)
         {
             this.paths = paths;
             this.background = background;
@@ -51,10 +51,10 @@ namespace LicenseTracker.Launcher
             invoker.CreateControl();
             // Reading Handle forces the window handle to exist now, so BeginInvoke from a
             // background thread never fails for want of a handle.
-            IntPtr ensureHandle = invoker.Handle; _ = ensureHandle;
+            _ = invoker.Handle;
 
             window = new EdgeWindow(paths.WindowProfileDir, log);
-            window.WindowClosed += new Action(OnWindowClosed);
+            window.WindowClosed += OnWindowClosed;
 
             server = new ServerHost(paths, log);
             // ServerHost raises these off the UI thread, so each handler is posted back rather
@@ -101,7 +101,7 @@ namespace LicenseTracker.Launcher
             // stopped first thing in Quit.
             pollTimer.Tick += delegate { window.Poll(); };
 
-            SystemEvents.SessionEnded += new SessionEndedEventHandler(OnSessionEnded);
+            SystemEvents.SessionEnded += OnSessionEnded;
 
             if (!background)
             {
@@ -330,7 +330,7 @@ namespace LicenseTracker.Launcher
         private void FinishQuit()
         {
             DeleteRuntimeFile();
-            SystemEvents.SessionEnded -= new SessionEndedEventHandler(OnSessionEnded);
+            SystemEvents.SessionEnded -= OnSessionEnded;
             tray.Visible = false;
             tray.Dispose();
             log.Write("[launcher] stopped");
