@@ -176,7 +176,7 @@ namespace LicenseTracker.Launcher
             ready = true;
             lastPort = server.Port;
             // Only a fallback port is remembered; on 5555 the saved fallback is left as it was.
-            if (server.Port != 5555)
+            if (server.Port != ServerHost.DefaultPort)
             {
                 settings.LastFallbackPort = server.Port;
                 settings.Save();

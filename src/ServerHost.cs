@@ -13,7 +13,7 @@ namespace LicenseTracker.Launcher
     /// background thread that waits for the server and then watches it until it ends.
     internal sealed class ServerHost
     {
-        private const int DefaultPort = 5555;
+        public const int DefaultPort = 5555;
         private const int ReadyTimeoutMs = 30000;
 
         private readonly LauncherPaths paths;

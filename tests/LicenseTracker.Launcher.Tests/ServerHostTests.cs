@@ -60,7 +60,7 @@ namespace LicenseTracker.Launcher.Tests
         [Fact]
         public void FallbackPortIsRememberedAndReused()
         {
-            var taken = new TcpListener(IPAddress.Loopback, 5555);
+            var taken = new TcpListener(IPAddress.Loopback, ServerHost.DefaultPort);
             try { taken.Start(); } catch (SocketException) { }   // already taken by someone else serves as well
             using (var install = new TestInstall())
             {
@@ -68,7 +68,7 @@ namespace LicenseTracker.Launcher.Tests
                 {
                     LauncherPaths paths = install.Paths();
                     int first = TestInstall.Number(RunUntilReadyThenQuit(paths), "port");
-                    Assert.NotEqual(5555, first);
+                    Assert.NotEqual(ServerHost.DefaultPort, first);
                     Assert.Equal(first, new LauncherSettings(paths.SettingsFile).LastFallbackPort);
                     Assert.Equal(first, TestInstall.Number(RunUntilReadyThenQuit(paths), "port"));
                 }
